@@ -68,15 +68,12 @@ namespace TeamDeploy.Activities
 
 				XmlNodeList machineNodes = deployDocument.SelectNodes("DeploymentScript/TargetMachines/TargetMachine");
 
-				// SelectNodes returns an empty list rather than null when nothing matches, so an
-				// empty machine list passes this check and the deploy succeeds without doing
-				// anything.
-				if (machineNodes == null)
+				// SelectNodes returns an empty list rather than null when nothing matches.
+				if (machineNodes.Count == 0)
 				{
 					throw new ArgumentException("No target machines were specified in the build script.");
 				}
 
-				// With zero machines the wait loop below is skipped at once.
 				runningWorkers = machineNodes.Count;
 
 				for (int targetMachineLoop = 0; targetMachineLoop < machineNodes.Count; targetMachineLoop++)
@@ -138,9 +135,8 @@ namespace TeamDeploy.Activities
 
 					XmlNodeList deployNodes = deployDocument.SelectNodes("DeploymentScript/DeploymentSteps/CleanupPsExec");
 
-					// Always true, because SelectNodes never returns null; cleanup runs even when
-					// the script has no CleanupPsExec step.
-					if (deployNodes != null)
+					// Cleanup runs only when the script has a CleanupPsExec step.
+					if (deployNodes.Count > 0)
 					{
 						var task = new CleanupPsExec
 									{
@@ -269,9 +265,7 @@ namespace TeamDeploy.Activities
 												   // Show any exceptions to the user.
 												   if (e.TerminationException != null)
 												   {
-													   // Unlike the other steps, this failure goes to the
-													   // console and not to the build log.
-													   Console.WriteLine(e.TerminationException.Message);
+													   LogMessage(context, e.TerminationException.Message);
 												   }
 												   waitHandle.Set();
 											   }

@@ -96,9 +96,10 @@ namespace TeamDeploy.Activities
                         LogMessage(context, ex.ToString());
                         throw ex;
                     }
-                    // Any nonzero code returned through the remote tool fails the activity, so
-                    // msiexec codes that mean success with a reboot also fail it.
-                    if (myProcess.ExitCode != 0 )
+                    // Unless IgnoreExitCode is "true", any nonzero code returned through the remote
+                    // tool fails the activity, so msiexec codes that mean success with a reboot also
+                    // fail it.
+                    if (myProcess.ExitCode != 0 && !ignoreExitCode)
                     {
                         throw new System.Exception("failed to deploy msi to " + targetMachine);
                     }

@@ -83,8 +83,8 @@ namespace TeamDeploy.Activities
                     LogMessage(context, ex.ToString());
                     throw ex;
                 }
-                // A nonzero exit, such as when no matching process is running, is written to the
-                // log, and this method does not throw for it.
+                // A nonzero exit, such as when no matching process is running, is only written to
+                // the log when IgnoreExitCode is "true", and fails the activity otherwise.
                 if (myProcess.ExitCode != 0 )
                 {
                     string msg="Process "+processName+" on "+targetMachine+" returned code:"+ myProcess.ExitCode;
@@ -94,7 +94,7 @@ namespace TeamDeploy.Activities
                     }
                     else
                     {
-                        this.LogMessage(context, msg);
+                        throw new Exception(msg);
                     }
                     
                 }

@@ -38,11 +38,9 @@ namespace TeamDeploy.Activities
           bool ignoreExitCode = false;
           bool.TryParse(context.GetValue(IgnoreExitCode), out ignoreExitCode);
 
-        // A missing PsExec path is not an error; the activity skips the command without logging
-        // anything.
         if (!File.Exists(remoteExecutePathFilename))
         {
-          return;
+          throw new ArgumentException("RemoteExecute does not exists at: " + remoteExecutePathFilename);
         }
 
           string psExecOptions = " -i 0 -s -accepteula ";
