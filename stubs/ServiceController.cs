@@ -5,7 +5,7 @@ using System;
 
 namespace System.ServiceProcess
 {
-    public class ServiceController
+    public class ServiceController : IDisposable
     {
         private readonly string name;
         private readonly string machineName;
@@ -32,6 +32,10 @@ namespace System.ServiceProcess
         public void Start()
         {
             Console.WriteLine("Start service " + name + " on " + machineName);
+        }
+
+        public void Dispose()
+        {
         }
     }
 }

@@ -1,6 +1,8 @@
 using System;
 using System.Activities;
 using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
 using TeamDeploy.Activities;
 using Xunit;
 
@@ -64,11 +66,18 @@ namespace TeamDeploy.Tests
             }
         }
 
-        private static (Exception Error, string Log) Deploy(string script)
+        private const string TwoMsis = "<DeploymentScript><TargetMachines><TargetMachine name='m1' /></TargetMachines><DeploymentSteps><MSI><MSIPathFile>a.msi</MSIPathFile></MSI><MSI><MSIPathFile>b.msi</MSIPathFile></MSI><DeleteFolder path='C:\\App' /></DeploymentSteps></DeploymentScript>";
+
+        private static string Write(string text)
         {
             string path = Path.GetTempFileName();
-            File.WriteAllText(path, script);
-            return Run(new Deploy { DeployScript = path, KillAppPathFilename = Pskill, RemoteExecutePathFilename = Psexec });
+            File.WriteAllText(path, text);
+            return path;
+        }
+
+        private static (Exception Error, string Log) Deploy(string script, string psexec = null)
+        {
+            return Run(new Deploy { DeployScript = Write(script), KillAppPathFilename = Pskill, RemoteExecutePathFilename = psexec ?? Psexec });
         }
 
         [Fact]
@@ -93,6 +102,51 @@ namespace TeamDeploy.Tests
             var (error, _) = Deploy("<DeploymentScript>" + body + "</DeploymentScript>");
 
             Assert.Contains(message, error.Message);
+        }
+
+        [Fact]
+        public void DeployFailsWhenAnInstallFails()
+        {
+            var (error, _) = Deploy(TwoMsis, "/bin/false");
+
+            Assert.Contains("failed to deploy msi to m1", error.Message);
+        }
+
+        [Fact]
+        public void DeployDeletesOnceBeforeTheFirstInstall()
+        {
+            var (error, log) = Deploy(TwoMsis);
+
+            Assert.Null(error);
+            Assert.Equal(2, log.Split("RMDIR").Length);
+            Assert.True(log.IndexOf("RMDIR") < log.IndexOf("Installing MSI a.msi"));
+        }
+
+        [Fact]
+        public void TwoDeploysAtOnceKeepTheirOwnScripts()
+        {
+            // The first deploy's kill step lasts a second, and the second deploy loads its script
+            // meanwhile.
+            string slowKill = Write("#!/bin/sh\nsleep 1\n");
+            File.SetUnixFileMode(slowKill, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+            var first = new Deploy { DeployScript = Write("<DeploymentScript><TargetMachines><TargetMachine name='m1' /></TargetMachines><DeploymentSteps><KillProcess name='app.exe' /><MSI><MSIPathFile>a.msi</MSIPathFile></MSI></DeploymentSteps></DeploymentScript>"), KillAppPathFilename = slowKill, RemoteExecutePathFilename = Psexec };
+            var log = new StringWriter();
+            TextWriter console = Console.Out;
+            Console.SetOut(log);
+            try
+            {
+                Task slow = Task.Run(() => new WorkflowApplication(first).Run());
+                Thread.Sleep(300);
+                new WorkflowApplication(new Deploy { DeployScript = Write("<DeploymentScript><TargetMachines><TargetMachine name='m2' /></TargetMachines><DeploymentSteps><MSI><MSIPathFile>b.msi</MSIPathFile></MSI></DeploymentSteps></DeploymentScript>"), KillAppPathFilename = Pskill, RemoteExecutePathFilename = Psexec }).Run();
+                slow.Wait();
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+
+            Assert.Contains("Installing MSI a.msi on m1", log.ToString());
+            Assert.DoesNotContain("b.msi on m1", log.ToString());
         }
 
         [Fact]

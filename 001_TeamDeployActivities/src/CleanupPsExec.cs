@@ -70,7 +70,7 @@ namespace TeamDeploy.Activities
                         IgnoreExitCode = "true"
                       };
 
-        var waitHandle = new AutoResetEvent(false);
+        using var waitHandle = new AutoResetEvent(false);
         new System.Activities.WorkflowApplication(task)
               {
                 Completed = delegate(WorkflowApplicationCompletedEventArgs e)

@@ -29,23 +29,23 @@ namespace TeamDeploy.Activities
 		/// <summary>
 		/// Guards runningWorkers and is the monitor the workers pulse when they finish.
 		/// </summary>
-		private static object workerLocker = new object();
+		private object workerLocker = new object();
 
 		/// <summary>
-		/// Static state is shared by every Deploy instance, so two Deploy activities running at
-		/// once would overwrite each other's document and counters.
+		/// Held per Deploy instance, so two Deploy activities running at once keep their own
+		/// document and counters.
 		/// </summary>
-		private static XmlDocument deployDocument;
+		private XmlDocument deployDocument;
 		/// <summary>
 		/// Counts workers still running; it must be set before any worker is queued, or a fast
 		/// worker could decrement it first.
 		/// </summary>
-		private static int runningWorkers;
+		private int runningWorkers;
 		/// <summary>
 		/// Empty means success; a failing worker overwrites it, so only the last failure is
 		/// reported.
 		/// </summary>
-		private static string machineDeployedFailed;
+		private string machineDeployedFailed;
 
 		protected override void Execute(CodeActivityContext context)
 		{
@@ -60,8 +60,8 @@ namespace TeamDeploy.Activities
 			{
 				LogMessage(context, "Start Deploy");
 
-				// Reset per run because the field is static and would otherwise carry a failure
-				// over from an earlier run.
+				// Reset per run because the field would otherwise carry a failure over from an
+				// earlier run of this activity.
 				machineDeployedFailed = string.Empty;
 				deployDocument = new XmlDocument();
 				deployDocument.Load(deployScript);
@@ -109,8 +109,8 @@ namespace TeamDeploy.Activities
 
 		/// <summary>
 		/// Runs one machine's whole sequence: cleanup of the remote-execution service, kill
-		/// processes, then for each MSI node stop the service, uninstall, delete files and folders,
-		/// install and start the service. Any exception is recorded rather than rethrown, and the
+		/// processes, then for each MSI node stop the service, uninstall, delete files and folders
+		/// (with the first node only), install and start the service. Any exception is recorded rather than rethrown, and the
 		/// finally block always releases the waiting Execute.
 		/// </summary>
 		private void DeployToTargetMachine(int instance, string remoteExecutePathFilename, string killAppPathFilename, CodeActivityContext context)
@@ -147,7 +147,7 @@ namespace TeamDeploy.Activities
 						// Each child activity runs in its own WorkflowApplication on another
 						// thread. The handle blocks this worker until that activity completes,
 						// which keeps the steps in order.
-						var waitHandle = new AutoResetEvent(false);
+						using var waitHandle = new AutoResetEvent(false);
 						new System.Activities.WorkflowApplication(task)
 							{
 								Completed = delegate(WorkflowApplicationCompletedEventArgs e)
@@ -185,7 +185,7 @@ namespace TeamDeploy.Activities
 											IgnoreExitCode = "true"
 										};
 
-							var waitHandle = new AutoResetEvent(false);
+							using var waitHandle = new AutoResetEvent(false);
 							new System.Activities.WorkflowApplication(task)
 								{
 									Completed = delegate(WorkflowApplicationCompletedEventArgs e)
@@ -210,6 +210,7 @@ namespace TeamDeploy.Activities
 
 					// If the script has no MSI nodes, nothing is installed and only the cleanup
 					// and kill steps run.
+					bool firstMSI = true;
 					foreach (XmlNode deployMSI in deployNodes)
 					{
 
@@ -235,7 +236,7 @@ namespace TeamDeploy.Activities
 							// Stopping a service that is already stopped should not fail the
 							// deploy.
 							task.IgnoreExitCode = "true";
-							var waitHandle = new AutoResetEvent(false);
+							using var waitHandle = new AutoResetEvent(false);
 							new System.Activities.WorkflowApplication(task)
 								{
 									Completed = delegate(WorkflowApplicationCompletedEventArgs e)
@@ -257,7 +258,7 @@ namespace TeamDeploy.Activities
 							LogMessage(context, logMessage);
 							var task = new Uninstall { ProductCode = uninstallProductCode, RemoteExecutePathFilename = remoteExecutePathFilename, TargetMachine = targeMachineName, IgnoreExitCode = "true" };
 
-							var waitHandle = new AutoResetEvent(false);
+							using var waitHandle = new AutoResetEvent(false);
 							new System.Activities.WorkflowApplication(task)
 								{
 									Completed = delegate(WorkflowApplicationCompletedEventArgs e)
@@ -286,10 +287,9 @@ namespace TeamDeploy.Activities
 									logMessage = "Uninstalling " + productCode + " on " + targeMachineName;
 									LogMessage(context, logMessage);
 									// IgnoreExitCode is not set here, so a non-zero exit from
-									// msiexec fails this Uninstall. That failure is still only
-									// logged by the Completed handler.
+									// msiexec fails this Uninstall, and the machine with it.
 									var task = new Uninstall { ProductCode = productCode, RemoteExecutePathFilename = remoteExecutePathFilename, TargetMachine = targeMachineName };
-									var waitHandle = new AutoResetEvent(false);
+									using var waitHandle = new AutoResetEvent(false);
 									new System.Activities.WorkflowApplication(task)
 										{
 											Completed = delegate(WorkflowApplicationCompletedEventArgs e)
@@ -298,6 +298,7 @@ namespace TeamDeploy.Activities
 														   if (e.TerminationException != null)
 														   {
 															   LogMessage(context, e.TerminationException.Message);
+															   machineDeployedFailed = e.TerminationException.Message;
 														   }
 														   waitHandle.Set();
 													   }
@@ -307,12 +308,13 @@ namespace TeamDeploy.Activities
 							}
 						}
 
-						// These steps run again for every MSI node, and they reuse deployNodes,
-						// the variable the outer foreach is iterating. That is allowed because the
-						// foreach already holds its own enumerator.
+						// These steps run once, with the first MSI node, so they cannot delete what
+						// an earlier node installed. They reuse deployNodes, the variable the outer
+						// foreach is iterating. That is allowed because the foreach already holds
+						// its own enumerator.
 						deployNodes = deployDocument.SelectNodes("DeploymentScript/DeploymentSteps/DeleteFile");
 
-						if (deployNodes != null)
+						if (deployNodes != null && firstMSI)
 						{
 							foreach (XmlNode deployFile in deployNodes)
 							{
@@ -325,7 +327,7 @@ namespace TeamDeploy.Activities
 
 						deployNodes = deployDocument.SelectNodes("DeploymentScript/DeploymentSteps/DeleteFolder");
 
-						if (deployNodes != null)
+						if (deployNodes != null && firstMSI)
 						{
 							foreach (XmlNode deployFolder in deployNodes)
 							{
@@ -336,8 +338,9 @@ namespace TeamDeploy.Activities
 							}
 						}
 
-						// Install's failure is also only logged, so a failed install does not mark
-						// the machine as failed.
+						firstMSI = false;
+
+						// A failed install is logged and marks the machine as failed.
 						logMessage = "Installing MSI " + msiPathFilename + " on " + targeMachineName;
 						LogMessage(context, logMessage);
 						var installTask = new Install
@@ -349,7 +352,7 @@ namespace TeamDeploy.Activities
 												TargetMachine = targeMachineName
 											};
 
-						var installTaskWaitHandle = new AutoResetEvent(false);
+						using var installTaskWaitHandle = new AutoResetEvent(false);
 						new System.Activities.WorkflowApplication(installTask)
 							{
 								Completed = delegate(WorkflowApplicationCompletedEventArgs e)
@@ -358,6 +361,7 @@ namespace TeamDeploy.Activities
 											   if (e.TerminationException != null)
 											   {
 												   LogMessage(context, e.TerminationException.Message);
+												   machineDeployedFailed = e.TerminationException.Message;
 											   }
 											   installTaskWaitHandle.Set();
 										   }
@@ -375,7 +379,7 @@ namespace TeamDeploy.Activities
 													ServiceName = serviceName
 												};
 
-							var waitHandle = new AutoResetEvent(false);
+							using var waitHandle = new AutoResetEvent(false);
 							new System.Activities.WorkflowApplication(startService)
 								{
 									Completed = delegate(WorkflowApplicationCompletedEventArgs e)

@@ -34,7 +34,7 @@ namespace TeamDeploy.Activities
                 string targetMachine = context.GetValue(this.TargetMachine);
                 // These arguments are not marked required, so a null or empty name or machine
                 // surfaces only here, as an exception from the controller.
-                ServiceController ctl = new ServiceController(serviceName, targetMachine);
+                using ServiceController ctl = new ServiceController(serviceName, targetMachine);
                 // Start returns once the request is sent and does not wait for the service to
                 // reach Running; an already running service makes it throw.
                 ctl.Start();

@@ -22,7 +22,7 @@ namespace TeamDeploy.Activities
 
       try
       {
-        var serviceController = new ServiceController(serviceName, targetMachine);
+        using var serviceController = new ServiceController(serviceName, targetMachine);
 
         try
         {

@@ -11,6 +11,7 @@ namespace TeamDeploy.Tasks.Internal
                 // Starts the utility and returns at once, without waiting for it to exit or
                 // checking its result.
                 kill = System.Diagnostics.Process.Start(PSKillPathFilename, @"\\" + TargetMachine + " " + ProcessName);
+                kill.Dispose();
             }
             catch
             {

@@ -94,7 +94,7 @@ namespace X10Communicator
             string Address = hc + "|" + dc;
             bool isAddressInList = false;
 
-            if (list.Count == 0)
+            if (list.Count == 0 && command == Firecracker.Commands.On)
             {
                 list.Add(new DeviceSetting(Address, command.ToString()));
             }
