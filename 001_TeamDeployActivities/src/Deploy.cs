@@ -110,8 +110,8 @@ namespace TeamDeploy.Activities
 		/// <summary>
 		/// Runs one machine's whole sequence: cleanup of the remote-execution service, kill
 		/// processes, then for each MSI node stop the service, uninstall, delete files and folders
-		/// (with the first node only), install and start the service. Any exception is recorded rather than rethrown, and the
-		/// finally block always releases the waiting Execute.
+		/// (with the first node only), install and start the service. Any exception is recorded
+		/// rather than rethrown, and the finally block always releases the waiting Execute.
 		/// </summary>
 		private void DeployToTargetMachine(int instance, string remoteExecutePathFilename, string killAppPathFilename, CodeActivityContext context)
 		{
