@@ -52,7 +52,7 @@ namespace TeamDeploy.Activities
 			// Obtain the runtime value of the input arguments
 			string deployScript = context.GetValue(DeployScript);
 			string killAppPathFilename = context.GetValue(KillAppPathFilename);
-			string remoteExeutePathFilename = context.GetValue(RemoteExecutePathFilename);
+			string remoteExecutePathFilename = context.GetValue(RemoteExecutePathFilename);
 			bool ignoreExitCode = false;
 			bool.TryParse(context.GetValue(IgnoreExitCode), out ignoreExitCode);
 
@@ -81,7 +81,7 @@ namespace TeamDeploy.Activities
 					// Copied into a loop-local variable so each lambda captures its own index;
 					// capturing the loop variable directly would let workers read a later value.
 					int instance = targetMachineLoop + 1;
-					ThreadPoolHelper.QueueUserWorkItem(() => DeployToTargetMachine(instance, remoteExeutePathFilename, killAppPathFilename, context));
+					ThreadPoolHelper.QueueUserWorkItem(() => DeployToTargetMachine(instance, remoteExecutePathFilename, killAppPathFilename, context));
 				}
 
 				// Waits in a loop so that a pulse from one worker only ends the wait once every
@@ -130,8 +130,8 @@ namespace TeamDeploy.Activities
 				{
 					#region Get Deploy Info
 
-					string targeMachineName = machineNode.Attributes["name"].Value;
-					LogMessage(context, "Deploying to TargetMachine: " + targeMachineName);
+					string targetMachineName = machineNode.Attributes["name"].Value;
+					LogMessage(context, "Deploying to TargetMachine: " + targetMachineName);
 
 					XmlNodeList deployNodes = deployDocument.SelectNodes("DeploymentScript/DeploymentSteps/CleanupPsExec");
 
@@ -140,7 +140,7 @@ namespace TeamDeploy.Activities
 					{
 						var task = new CleanupPsExec
 									{
-										TargetMachine = targeMachineName,
+										TargetMachine = targetMachineName,
 										KillAppPathFilename = killAppPathFilename
 									};
 
@@ -173,13 +173,13 @@ namespace TeamDeploy.Activities
 						{
 							deployNodeValue = deployProcess.Attributes["name"].Value;
 							//Kill the remote process
-							logMessage = "Killing Process " + deployNodeValue + " on " + targeMachineName;
+							logMessage = "Killing Process " + deployNodeValue + " on " + targetMachineName;
 							LogMessage(context, logMessage);
 							// Processes that are not running must not stop the deploy, so exit
 							// codes are ignored.
 							var task = new KillProcess
 										{
-											TargetMachine = targeMachineName,
+											TargetMachine = targetMachineName,
 											KillAppPathFilename = killAppPathFilename,
 											ProcessName = deployNodeValue,
 											IgnoreExitCode = "true"
@@ -227,11 +227,11 @@ namespace TeamDeploy.Activities
 						{
 							var task = new StopService
 										{
-											TargetMachine = targeMachineName,
+											TargetMachine = targetMachineName,
 											ServiceName = serviceName
 										};
 
-							logMessage = "Stopping service: " + serviceName + " on " + targeMachineName;
+							logMessage = "Stopping service: " + serviceName + " on " + targetMachineName;
 							LogMessage(context, logMessage);
 							// Stopping a service that is already stopped should not fail the
 							// deploy.
@@ -256,7 +256,7 @@ namespace TeamDeploy.Activities
 						{
 							logMessage = "Uninstalling " + uninstallProductCode + " usinging remoteExecute " + remoteExecutePathFilename;
 							LogMessage(context, logMessage);
-							var task = new Uninstall { ProductCode = uninstallProductCode, RemoteExecutePathFilename = remoteExecutePathFilename, TargetMachine = targeMachineName, IgnoreExitCode = "true" };
+							var task = new Uninstall { ProductCode = uninstallProductCode, RemoteExecutePathFilename = remoteExecutePathFilename, TargetMachine = targetMachineName, IgnoreExitCode = "true" };
 
 							using var waitHandle = new AutoResetEvent(false);
 							new System.Activities.WorkflowApplication(task)
@@ -278,17 +278,17 @@ namespace TeamDeploy.Activities
 						{
 							// Looks up product codes by DisplayName prefix in the remote registry,
 							// in addition to any explicit product code.
-							List<string> productCodes = GetUninstallProductCodes(uninstallProductName, targeMachineName);
+							List<string> productCodes = GetUninstallProductCodes(uninstallProductName, targetMachineName);
 
 							if (productCodes != null && productCodes.Count > 0)
 							{
 								foreach (var productCode in productCodes)
 								{
-									logMessage = "Uninstalling " + productCode + " on " + targeMachineName;
+									logMessage = "Uninstalling " + productCode + " on " + targetMachineName;
 									LogMessage(context, logMessage);
 									// IgnoreExitCode is not set here, so a non-zero exit from
 									// msiexec fails this Uninstall, and the machine with it.
-									var task = new Uninstall { ProductCode = productCode, RemoteExecutePathFilename = remoteExecutePathFilename, TargetMachine = targeMachineName };
+									var task = new Uninstall { ProductCode = productCode, RemoteExecutePathFilename = remoteExecutePathFilename, TargetMachine = targetMachineName };
 									using var waitHandle = new AutoResetEvent(false);
 									new System.Activities.WorkflowApplication(task)
 										{
@@ -319,9 +319,9 @@ namespace TeamDeploy.Activities
 							foreach (XmlNode deployFile in deployNodes)
 							{
 								deployNodeValue = deployFile.Attributes["path"].Value;
-								logMessage = "DeleteFiles " + deployNodeValue + " on " + targeMachineName;
+								logMessage = "DeleteFiles " + deployNodeValue + " on " + targetMachineName;
 								LogMessage(context, logMessage);
-								DeleteFiles(targeMachineName, deployNodeValue, remoteExecutePathFilename, context);
+								DeleteFiles(targetMachineName, deployNodeValue, remoteExecutePathFilename, context);
 							}
 						}
 
@@ -332,16 +332,16 @@ namespace TeamDeploy.Activities
 							foreach (XmlNode deployFolder in deployNodes)
 							{
 								deployNodeValue = deployFolder.Attributes["path"].Value;
-								logMessage = "Deleting Folder " + deployNodeValue + " on " + targeMachineName;
+								logMessage = "Deleting Folder " + deployNodeValue + " on " + targetMachineName;
 								LogMessage(context, logMessage);
-								DeleteFolder(targeMachineName, deployNodeValue, remoteExecutePathFilename, context);
+								DeleteFolder(targetMachineName, deployNodeValue, remoteExecutePathFilename, context);
 							}
 						}
 
 						firstMSI = false;
 
 						// A failed install is logged and marks the machine as failed.
-						logMessage = "Installing MSI " + msiPathFilename + " on " + targeMachineName;
+						logMessage = "Installing MSI " + msiPathFilename + " on " + targetMachineName;
 						LogMessage(context, logMessage);
 						var installTask = new Install
 											{
@@ -349,7 +349,7 @@ namespace TeamDeploy.Activities
 												MSIPathFilename = msiPathFilename,
 												ExtraArgs = extraArgs,
 												OverrideDefaultArgs = overrideDefaultArgs,
-												TargetMachine = targeMachineName
+												TargetMachine = targetMachineName
 											};
 
 						using var installTaskWaitHandle = new AutoResetEvent(false);
@@ -371,11 +371,11 @@ namespace TeamDeploy.Activities
 						// GetNodeValue never returns null, so Length is safe here.
 						if (serviceName.Length > 0)
 						{
-							logMessage = "Starting Service " + serviceName + " on " + targeMachineName;
+							logMessage = "Starting Service " + serviceName + " on " + targetMachineName;
 							LogMessage(context, logMessage);
 							var startService = new StartService
 												{
-													TargetMachine = targeMachineName,
+													TargetMachine = targetMachineName,
 													ServiceName = serviceName
 												};
 
@@ -421,9 +421,9 @@ namespace TeamDeploy.Activities
 		/// Returns the trimmed text of the child node, or an empty string when the node is missing,
 		/// so callers can test with IsNullOrEmpty.
 		/// </summary>
-		private static string GetNodeValue(XmlNode nodeList, string nodeName)
+		private static string GetNodeValue(XmlNode parentNode, string nodeName)
 		{
-			XmlNode node = nodeList.SelectSingleNode(nodeName);
+			XmlNode node = parentNode.SelectSingleNode(nodeName);
 
 			if (node != null)
 			{

@@ -23,27 +23,27 @@ namespace TeamDeploy.Activities
     {
 
       string productCode = context.GetValue(ProductCode);
-      string targeMachine = context.GetValue(TargetMachine);
-      string remoteExeutePathFilename = context.GetValue(RemoteExecutePathFilename);
+      string targetMachine = context.GetValue(TargetMachine);
+      string remoteExecutePathFilename = context.GetValue(RemoteExecutePathFilename);
 
       bool ignoreExitCode = false;
       bool.TryParse(context.GetValue(IgnoreExitCode), out ignoreExitCode);
 
       try
       {
-        if(!File.Exists(remoteExeutePathFilename))
+        if(!File.Exists(remoteExecutePathFilename))
         {
-          throw new ArgumentException("RemoteExecute does not exists at: " + remoteExeutePathFilename);
+          throw new ArgumentException("RemoteExecute does not exists at: " + remoteExecutePathFilename);
         }
 
         // /qn gives no user interface; /x is followed by the product code.
         const string uninstallArgs = "/qn /x";
           // -s runs msiexec as System, and -i 0 runs it interactive on session 0.
-          string arguments = "\\\\" + targeMachine + " -i 0 -s -accepteula msiexec.exe " + uninstallArgs + " " + productCode;
+          string arguments = "\\\\" + targetMachine + " -i 0 -s -accepteula msiexec.exe " + uninstallArgs + " " + productCode;
       
         using (var remoteExecute = new Process())
         {
-          remoteExecute.StartInfo.FileName = remoteExeutePathFilename;
+          remoteExecute.StartInfo.FileName = remoteExecutePathFilename;
           remoteExecute.StartInfo.WindowStyle = ProcessWindowStyle.Normal;
           remoteExecute.StartInfo.UseShellExecute = false;
           remoteExecute.StartInfo.ErrorDialog = false;
@@ -68,7 +68,7 @@ namespace TeamDeploy.Activities
           // is only logged.
           if (remoteExecute.ExitCode != 0)
           {
-            string exitMessage = "Uninstalling " + productCode + " on " + targeMachine + " returned code:" + remoteExecute.ExitCode;
+            string exitMessage = "Uninstalling " + productCode + " on " + targetMachine + " returned code:" + remoteExecute.ExitCode;
               if (ignoreExitCode)
               {
                   LogMessage(context, exitMessage);
