@@ -116,7 +116,6 @@ namespace TeamDeploy.Activities
 		private void DeployToTargetMachine(int instance, string remoteExecutePathFilename, string killAppPathFilename, CodeActivityContext context)
 		{
 			string deployNodeValue = "";
-			string logMessage = "";
 
 			try
 			{
@@ -173,8 +172,7 @@ namespace TeamDeploy.Activities
 						{
 							deployNodeValue = deployProcess.Attributes["name"].Value;
 							//Kill the remote process
-							logMessage = "Killing Process " + deployNodeValue + " on " + targetMachineName;
-							LogMessage(context, logMessage);
+							LogMessage(context, "Killing Process " + deployNodeValue + " on " + targetMachineName);
 							// Processes that are not running must not stop the deploy, so exit
 							// codes are ignored.
 							var task = new KillProcess
@@ -231,8 +229,7 @@ namespace TeamDeploy.Activities
 											ServiceName = serviceName
 										};
 
-							logMessage = "Stopping service: " + serviceName + " on " + targetMachineName;
-							LogMessage(context, logMessage);
+							LogMessage(context, "Stopping service: " + serviceName + " on " + targetMachineName);
 							// Stopping a service that is already stopped should not fail the
 							// deploy.
 							task.IgnoreExitCode = "true";
@@ -254,8 +251,7 @@ namespace TeamDeploy.Activities
 
 						if (!string.IsNullOrEmpty(uninstallProductCode))
 						{
-							logMessage = "Uninstalling " + uninstallProductCode + " usinging remoteExecute " + remoteExecutePathFilename;
-							LogMessage(context, logMessage);
+							LogMessage(context, "Uninstalling " + uninstallProductCode + " usinging remoteExecute " + remoteExecutePathFilename);
 							var task = new Uninstall { ProductCode = uninstallProductCode, RemoteExecutePathFilename = remoteExecutePathFilename, TargetMachine = targetMachineName, IgnoreExitCode = "true" };
 
 							using var waitHandle = new AutoResetEvent(false);
@@ -284,8 +280,7 @@ namespace TeamDeploy.Activities
 							{
 								foreach (var productCode in productCodes)
 								{
-									logMessage = "Uninstalling " + productCode + " on " + targetMachineName;
-									LogMessage(context, logMessage);
+									LogMessage(context, "Uninstalling " + productCode + " on " + targetMachineName);
 									// IgnoreExitCode is not set here, so a non-zero exit from
 									// msiexec fails this Uninstall, and the machine with it.
 									var task = new Uninstall { ProductCode = productCode, RemoteExecutePathFilename = remoteExecutePathFilename, TargetMachine = targetMachineName };
@@ -319,8 +314,7 @@ namespace TeamDeploy.Activities
 							foreach (XmlNode deployFile in deployNodes)
 							{
 								deployNodeValue = deployFile.Attributes["path"].Value;
-								logMessage = "DeleteFiles " + deployNodeValue + " on " + targetMachineName;
-								LogMessage(context, logMessage);
+								LogMessage(context, "DeleteFiles " + deployNodeValue + " on " + targetMachineName);
 								DeleteFiles(targetMachineName, deployNodeValue, remoteExecutePathFilename, context);
 							}
 						}
@@ -332,8 +326,7 @@ namespace TeamDeploy.Activities
 							foreach (XmlNode deployFolder in deployNodes)
 							{
 								deployNodeValue = deployFolder.Attributes["path"].Value;
-								logMessage = "Deleting Folder " + deployNodeValue + " on " + targetMachineName;
-								LogMessage(context, logMessage);
+								LogMessage(context, "Deleting Folder " + deployNodeValue + " on " + targetMachineName);
 								DeleteFolder(targetMachineName, deployNodeValue, remoteExecutePathFilename, context);
 							}
 						}
@@ -341,8 +334,7 @@ namespace TeamDeploy.Activities
 						firstMSI = false;
 
 						// A failed install is logged and marks the machine as failed.
-						logMessage = "Installing MSI " + msiPathFilename + " on " + targetMachineName;
-						LogMessage(context, logMessage);
+						LogMessage(context, "Installing MSI " + msiPathFilename + " on " + targetMachineName);
 						var installTask = new Install
 											{
 												RemoteExecutePathFilename = remoteExecutePathFilename,
@@ -371,8 +363,7 @@ namespace TeamDeploy.Activities
 						// GetNodeValue never returns null, so Length is safe here.
 						if (serviceName.Length > 0)
 						{
-							logMessage = "Starting Service " + serviceName + " on " + targetMachineName;
-							LogMessage(context, logMessage);
+							LogMessage(context, "Starting Service " + serviceName + " on " + targetMachineName);
 							var startService = new StartService
 												{
 													TargetMachine = targetMachineName,
