@@ -35,13 +35,13 @@ namespace X10Communicator
                             return;
                         
                         Firecracker fc = Firecracker.GetInstance(1);
-                        foreach (DeviceSetting pv in Settings)
+                        foreach (DeviceSetting setting in Settings)
                         {
                             // Saved keys have the form "house|device", so "A|3" gives house 'A'
                             // and device 3.
-                            char savedHc = pv.Key.Split('|')[0][0];
-                            int.TryParse(pv.Key.Split('|')[1], out int i);
-                            fc.SendCommand(savedHc, i, (Firecracker.Commands)Enum.Parse(typeof(Firecracker.Commands), pv.Command));
+                            char savedHc = setting.Key.Split('|')[0][0];
+                            int.TryParse(setting.Key.Split('|')[1], out int savedDc);
+                            fc.SendCommand(savedHc, savedDc, (Firecracker.Commands)Enum.Parse(typeof(Firecracker.Commands), setting.Command));
                         }
                         return;
                 } 
@@ -100,12 +100,12 @@ namespace X10Communicator
             }
             else
             {
-                foreach (DeviceSetting pv in list)
-                    if (pv.Key == Address)
+                foreach (DeviceSetting setting in list)
+                    if (setting.Key == Address)
                     {
                         // Removing an item invalidates the enumerator, so the break right after is
                         // required.
-                        list.Remove(pv);
+                        list.Remove(setting);
                         if (command == Firecracker.Commands.On)
                             list.Add(new DeviceSetting(Address, command.ToString()));                        
                         
@@ -166,11 +166,11 @@ namespace X10Communicator
                 return;
 
             Firecracker fc = Firecracker.GetInstance(1);
-            foreach (DeviceSetting pv in list)
+            foreach (DeviceSetting setting in list)
             {
-                char hc = pv.Key.Split('|')[0][0];
-                int.TryParse(pv.Key.Split('|')[1], out int i);
-                fc.SendCommand(hc, i, Firecracker.Commands.Off);
+                char hc = setting.Key.Split('|')[0][0];
+                int.TryParse(setting.Key.Split('|')[1], out int dc);
+                fc.SendCommand(hc, dc, Firecracker.Commands.Off);
             }
 
             if (removeFromList)
